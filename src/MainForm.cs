@@ -11,7 +11,7 @@ namespace FacturaeZen;
 sealed partial class MainForm : Form
 {
     readonly Store _store;
-    readonly FormKit _kit = new(grouped: false);
+    readonly FormKit _kit = new(nested: false);
     readonly Panel _page;
     readonly Label _summary = FormKit.CreateSummary();
 
@@ -554,7 +554,7 @@ sealed partial class MainForm : Form
         Cursor = Cursors.WaitCursor;
         ClientImport.Result result;
         // The cursor is restored even if the import throws.
-        try { result = ClientImport.Import(pick.FileNames, _store); }
+        try { result = ClientImport.Import(pick.FileNames, _store, false); }
         finally { Cursor = Cursors.Default; }
         // Refreshed before the report, so the list behind the message is already up to date.
         RefreshClients();
