@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// Windows Forms under Mono keeps one UI thread: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FacturaeZen.Tests;
+
+/// <summary>Runs FacturaeZen.exe as a user runs it from a shell: under Mono off Windows,
+/// with MONO_IOMAP=all and its own data folder.</summary>
+internal static class ProgramRun
+{
+    public static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FacturaeZen.exe");
+
+    public static (int Code, string Output) Run(string dataFolder, IDictionary<string, string>? env, params string[] args)
+    {
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        var info = new ProcessStartInfo(mono ? "mono" : Exe)
+        {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+            StandardOutputEncoding = System.Text.Encoding.UTF8,
+        };
+        var all = new List<string>();
+        if (mono) all.Add(Exe);
+        all.AddRange(args);
+        info.Arguments = string.Join(" ", all.ConvertAll(a => "\"" + a.Replace("\"", "\\\"") + "\""));
+        info.EnvironmentVariables["FACTURAEZEN_DATA"] = dataFolder;
+        info.EnvironmentVariables["MONO_IOMAP"] = "all";
+        if (env != null)
+            foreach (var kv in env) info.EnvironmentVariables[kv.Key] = kv.Value;
+        using var process = Process.Start(info)!;
+        var error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output + error.Result);
+    }
+
+    /// <summary>A new empty folder under the temporary folder.</summary>
+    public static string TempFolder()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "FacturaeZen-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+}
