@@ -78,7 +78,7 @@ static class Dir3Search
         using var web = new WebClient { Encoding = Encoding.UTF8 };
         foreach (string variant in AccentVariants(SmartTitle(longest)))
         {
-            string json = web.DownloadString(Address("https://face.gob.es/api/relaciones") + "?texto=" + Uri.EscapeDataString(variant));
+            string json = web.DownloadString(FaceClient.Address("https://face.gob.es/api/relaciones") + "?texto=" + Uri.EscapeDataString(variant));
             Dictionary<string, object> answer;
             // A page that is not JSON is FACe failing, not a bad query.
             try { answer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(json); }
@@ -143,8 +143,4 @@ static class Dir3Search
         if (inner != null) return value is Dictionary<string, object> d && d.TryGetValue(inner, out var v) ? v as string ?? "" : "";
         return value as string ?? "";
     }
-
-    // FACTURAEZEN_FACE replaces FACe's base address (the lead joins this with FaceClient.Address).
-    static string Address(string official) =>
-        Environment.GetEnvironmentVariable("FACTURAEZEN_FACE") is { Length: > 0 } b ? b.TrimEnd('/') + new Uri(official).PathAndQuery : official;
 }

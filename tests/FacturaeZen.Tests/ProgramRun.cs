@@ -46,3 +46,31 @@ internal static class ProgramRun
         return path;
     }
 }
+
+/// <summary>The FACe stand-in (stubs/FaceStandIn, copied beside the tests) on a free port of
+/// 127.0.0.1.</summary>
+public sealed class FaceStandIn : IDisposable
+{
+    public string Base { get; }
+    readonly Process _process;
+
+    public FaceStandIn()
+    {
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FaceStandIn.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        _process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + port)
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        _process.StandardOutput.ReadLine();   // it says when it listens
+        Base = "http://127.0.0.1:" + port;
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.Dispose();
+    }
+}

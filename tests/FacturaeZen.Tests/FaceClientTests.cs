@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Xml;
+using Xunit;
+
+namespace FacturaeZen.Tests;
+
+/// <summary>--face against the FACe stand-in, with an invoice signed by a certificate in the
+/// user's store (Mono's store here), registered in the program's data folder.</summary>
+public sealed class FaceClientTests : IDisposable
+{
+    readonly string _folder = ProgramRun.TempFolder();
+    readonly FaceStandIn _face = new();
+    readonly Dictionary<string, string> _env;
+    readonly X509Certificate2 _cert = SignCheck.TestCertificate();
+    readonly string _file;
+
+    public FaceClientTests()
+    {
+        _env = new Dictionary<string, string> { ["FACTURAEZEN_FACE"] = _face.Base };
+
+        string pfx = Path.Combine(_folder, "prueba.pfx");
+        File.WriteAllBytes(pfx, _cert.Export(X509ContentType.Pfx, "x"));
+        using (var certmgr = Process.Start(new ProcessStartInfo("certmgr", "-add -c -p x My \"" + pfx + "\"") { UseShellExecute = false, RedirectStandardOutput = true })!)
+        {
+            certmgr.StandardOutput.ReadToEnd();
+            certmgr.WaitForExit();
+        }
+
+        EmisorData emisor = SelfTest.TestEmisor();
+        var invoice = new Invoice
+        {
+            Series = "FAC-2026-", Number = "7", IssueDate = new DateTime(2026, 10, 14), Seller = emisor.Seller, Bank = emisor.Bank,
+            Buyer = new Party
+            {
+                Nif = "P9999999G", CorporateName = "AYUNTAMIENTO DE VILLAEJEMPLO",
+                Address = new Address { Street = "PLAZA MAYOR 1", PostCode = "28046", Town = "MADRID", Province = "MADRID" },
+                Centres =
+                {
+                    new Centre { Role = "02", Code = "L01999991", Name = "AYUNTAMIENTO DE VILLAEJEMPLO" },
+                    new Centre { Role = "03", Code = "GE0000163", Name = "U.T. CONTRATACION" },
+                    new Centre { Role = "01", Code = "GE0000164", Name = "INTERVENCION DE VILLAEJEMPLO" },
+                },
+            },
+            Lines = { new InvoiceLine { Description = "Servicio", Quantity = 1, UnitPrice = 100 } },
+        };
+        XmlDocument doc = FacturaeWriter.Build(invoice);
+        XadesSigner.Sign(doc, _cert, DateTimeOffset.Now);
+        _file = Path.Combine(_folder, "FAC-2026-7.xsig");
+        File.WriteAllText(_file, doc.OuterXml, new UTF8Encoding(false));
+        var store = new Store(_folder);
+        store.SaveEmisor(emisor);
+        store.AddInvoice(new IssuedInvoice { FullNumber = "FAC-2026-7", Series = "FAC-2026-", Number = "7", Date = "2026-10-14", File = _file });
+    }
+
+    IssuedInvoice Recorded() => new Store(_folder).Invoices.Single();
+
+    [Fact]
+    public void RegistryIsRecordedAndATestSendKeepsTheRealOne()
+    {
+        var (code, output) = ProgramRun.Run(_folder, _env, "--face", _file, "--real");
+        Assert.True(code == 0, output);
+        string registry = output.Split('\n').Single(l => l.StartsWith("Registro FACe: ")).Substring(15).Trim();
+        Assert.Equal(registry, Recorded().FaceRegistry);
+
+        (code, output) = ProgramRun.Run(_folder, _env, "--face", _file);
+        Assert.True(code == 0, output);
+        Assert.DoesNotContain(registry, output);
+        Assert.Equal(registry, Recorded().FaceRegistry);
+        Assert.Equal("real", Recorded().FaceEnvironment);
+    }
+
+    [Fact]
+    public void SameNumberTwiceIsRefused()
+    {
+        var (code, output) = ProgramRun.Run(_folder, _env, "--face", _file);
+        Assert.True(code == 0, output);
+        (code, output) = ProgramRun.Run(_folder, _env, "--face", _file);
+        Assert.Equal(1, code);
+        Assert.Contains("FACe no ha aceptado la factura: La factura FAC-2026-7 ya está registrada en FACe con el número", output);
+    }
+
+    public void Dispose()
+    {
+        _face.Dispose();
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Remove(_cert);
+        Directory.Delete(_folder, true);
+    }
+}
