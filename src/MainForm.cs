@@ -972,9 +972,9 @@ sealed partial class MainForm : Form
         {
             string old = Path.Combine(folder, "Sustituidas");
             Directory.CreateDirectory(old);
-            // The timestamp down to the second keeps a second replacement of the same number from
-            // overwriting the first copy in «Sustituidas».
-            File.Move(path, Path.Combine(old, $"{invoice.FullNumber} (sustituida {DateTime.Now:yyyy-MM-dd HHmmss}).xsig"));
+            // The timestamp down to the millisecond keeps a second replacement of the same number,
+            // even within one second, from meeting the first copy in «Sustituidas».
+            File.Move(path, Path.Combine(old, $"{invoice.FullNumber} (sustituida {DateTime.Now:yyyy-MM-dd HHmmss.fff}).xsig"));
         }
         // UTF-8 without BOM.
         File.WriteAllText(path, xml.OuterXml, new System.Text.UTF8Encoding(false));

@@ -33,9 +33,9 @@ namespace FacturaeZen
 
         public static List<PdfField> Read(string path, out int pageCount)
         {
-            string p = path.Replace('/', '\\');
-            // Long local paths get the \\?\ prefix. That prefix accepts only backslashes, which is
-            // why slashes are converted first.
+            string p = Path.GetFullPath(path).Replace('/', '\\');
+            // Long local paths get the \\?\ prefix. That prefix takes only full paths with
+            // backslashes, which is why the path is made full and slashes are converted first.
             if (p.Length >= 248 && !p.StartsWith(@"\\")) p = @"\\?\" + p;
 
             var info = new FileInfo(p);

@@ -24,21 +24,30 @@ internal sealed class CertificateRequest
     /// <summary>Signs the certificate with its own key and attaches that key, so it can sign.</summary>
     public X509Certificate2 CreateSelfSigned(DateTimeOffset notBefore, DateTimeOffset notAfter)
     {
-        var builder = new Mono.Security.X509.X509CertificateBuilder(3)
+        while (true)
         {
-            SerialNumber = Guid.NewGuid().ToByteArray(),
-            IssuerName = _subject,
-            SubjectName = _subject,
-            NotBefore = notBefore.UtcDateTime,
-            NotAfter = notAfter.UtcDateTime,
-            SubjectPublicKey = _key,
-            Hash = _hash.Name,
-        };
-        byte[] raw = builder.Sign(_key);
-        // A PKCS#12 with the key gives a certificate whose private key the framework finds.
-        var pfx = new Mono.Security.X509.PKCS12 { Password = "" };
-        pfx.AddCertificate(new Mono.Security.X509.X509Certificate(raw));
-        pfx.AddPkcs8ShroudedKeyBag(_key);
-        return new X509Certificate2(pfx.GetBytes(), "", X509KeyStorageFlags.Exportable);
+            var builder = new Mono.Security.X509.X509CertificateBuilder(3)
+            {
+                SerialNumber = Guid.NewGuid().ToByteArray(),
+                IssuerName = _subject,
+                SubjectName = _subject,
+                NotBefore = notBefore.UtcDateTime,
+                NotAfter = notAfter.UtcDateTime,
+                SubjectPublicKey = _key,
+                Hash = _hash.Name,
+            };
+            // A PKCS#12 with the key gives a certificate whose private key the framework finds.
+            var pfx = new Mono.Security.X509.PKCS12 { Password = "" };
+            pfx.AddCertificate(new Mono.Security.X509.X509Certificate(builder.Sign(_key)));
+            pfx.AddPkcs8ShroudedKeyBag(_key);
+            var certificate = new X509Certificate2(pfx.GetBytes(), "", X509KeyStorageFlags.Exportable);
+            if (certificate.HasPrivateKey)
+                return certificate;
+            // Mono attaches no key one of whose numbers starts with a zero byte (about one in a
+            // hundred). The only caller's key is a throwaway one: it gets a new pair and the
+            // certificate is made again.
+            using var fresh = RSA.Create();
+            _key.ImportParameters(fresh.ExportParameters(true));
+        }
     }
 }

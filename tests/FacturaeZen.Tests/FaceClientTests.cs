@@ -85,6 +85,27 @@ public sealed class FaceClientTests : IDisposable
         Assert.Contains("FACe no ha aceptado la factura: La factura FAC-2026-7 ya está registrada en FACe con el número", output);
     }
 
+    [Fact]
+    public void TheWindowSendsAndRecordsTheRegistry()
+    {
+        Environment.SetEnvironmentVariable("FACTURAEZEN_FACE", _face.Base);
+        try
+        {
+            var store = new Store(_folder);
+            using var form = new FaceSendForm(store, _file);
+            form.Show();
+            Assert.True(form.CanSend, form.StatusText);
+            var sending = form.SendAsync();
+            // The window goes on with its message loop while FACe answers.
+            while (!sending.IsCompleted) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+            string registry = Recorded().FaceRegistry;
+            Assert.NotEqual("", registry);
+            Assert.Contains(registry, form.StatusText);
+            Assert.Equal("pruebas", Recorded().FaceEnvironment);
+        }
+        finally { Environment.SetEnvironmentVariable("FACTURAEZEN_FACE", null); }
+    }
+
     public void Dispose()
     {
         _face.Dispose();

@@ -17,6 +17,16 @@ internal static class ProgramRun
 
     public static (int Code, string Output) Run(string dataFolder, IDictionary<string, string>? env, params string[] args)
     {
+        using var process = Start(dataFolder, env, args);
+        var error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output + error.Result);
+    }
+
+    /// <summary>Starts the program and leaves it running, its output redirected.</summary>
+    public static Process Start(string dataFolder, IDictionary<string, string>? env, params string[] args)
+    {
         bool mono = Type.GetType("Mono.Runtime") != null;
         var info = new ProcessStartInfo(mono ? "mono" : Exe)
         {
@@ -31,11 +41,7 @@ internal static class ProgramRun
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
         if (env != null)
             foreach (var kv in env) info.EnvironmentVariables[kv.Key] = kv.Value;
-        using var process = Process.Start(info)!;
-        var error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output + error.Result);
+        return Process.Start(info)!;
     }
 
     /// <summary>A new empty folder under the temporary folder.</summary>
