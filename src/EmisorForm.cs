@@ -130,8 +130,7 @@ sealed class EmisorForm : Form
             (_postCode, Validation.PostCode(_postCode.Text)),
             (_town, Validation.Required(_town.Text)),
             (_province, Validation.Required(_province.Text)),
-            // The e-mail is optional: only one that is written is checked.
-            (_email, Trimmed(_email).Length == 0 ? null : Validation.Email(_email.Text)),
+            (_email, Validation.Email(_email.Text)),
             (_iban, Validation.Required(_iban.Text) ?? Validation.Iban(_iban.Text)),
             (_bic, Validation.Bic(_bic.Text)),
             (_bankStreet, Validation.Required(_bankStreet.Text)),
@@ -149,18 +148,18 @@ sealed class EmisorForm : Form
                 PersonType = fisica ? "F" : "J",
                 ResidenceType = "R",
                 Nif = Validation.NormalizeNif(_nif.Text),
-                CorporateName = fisica ? "" : Trimmed(_corporateName),
-                TradeName = fisica ? "" : Trimmed(_tradeName),
-                Name = fisica ? Trimmed(_name) : "",
-                FirstSurname = fisica ? Trimmed(_firstSurname) : "",
-                SecondSurname = fisica ? Trimmed(_secondSurname) : "",
+                CorporateName = fisica ? "" : MainForm.Trimmed(_corporateName),
+                TradeName = fisica ? "" : MainForm.Trimmed(_tradeName),
+                Name = fisica ? MainForm.Trimmed(_name) : "",
+                FirstSurname = fisica ? MainForm.Trimmed(_firstSurname) : "",
+                SecondSurname = fisica ? MainForm.Trimmed(_secondSurname) : "",
                 Address = AddressOf(_street, _postCode, _town, _province),
-                Contact = new Contact { Web = Trimmed(_web), Email = Trimmed(_email), Person = Trimmed(_person) },
+                Contact = new Contact { Web = MainForm.Trimmed(_web), Email = MainForm.Trimmed(_email), Person = MainForm.Trimmed(_person) },
             },
             Bank = new BankAccount
             {
                 Iban = Validation.FormatIban(_iban.Text),
-                Bic = Trimmed(_bic).ToUpperInvariant(),
+                Bic = MainForm.Trimmed(_bic).ToUpperInvariant(),
                 Address = AddressOf(_bankStreet, _bankPostCode, _bankTown, _bankProvince),
             },
         });
@@ -170,11 +169,9 @@ sealed class EmisorForm : Form
 
     static Address AddressOf(TextBox street, TextBox postCode, TextBox town, TextBox province) => new()
     {
-        Street = Trimmed(street), PostCode = Trimmed(postCode), Town = Trimmed(town),
-        Province = Trimmed(province), CountryCode = "ESP",
+        Street = MainForm.Trimmed(street), PostCode = MainForm.Trimmed(postCode), Town = MainForm.Trimmed(town),
+        Province = MainForm.Trimmed(province), CountryCode = "ESP",
     };
-
-    static string Trimmed(TextBox t) => t.Text.Trim();
 
     // Exposed for tests.
     internal TextBox NifBox => _nif;

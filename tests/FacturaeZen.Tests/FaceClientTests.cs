@@ -32,29 +32,9 @@ public sealed class FaceClientTests : IDisposable
             certmgr.WaitForExit();
         }
 
-        EmisorData emisor = SelfTest.TestEmisor();
-        var invoice = new Invoice
-        {
-            Series = "FAC-2026-", Number = "7", IssueDate = new DateTime(2026, 10, 14), Seller = emisor.Seller, Bank = emisor.Bank,
-            Buyer = new Party
-            {
-                Nif = "P9999999G", CorporateName = "AYUNTAMIENTO DE VILLAEJEMPLO",
-                Address = new Address { Street = "PLAZA MAYOR 1", PostCode = "28046", Town = "MADRID", Province = "MADRID" },
-                Centres =
-                {
-                    new Centre { Role = "02", Code = "L01999991", Name = "AYUNTAMIENTO DE VILLAEJEMPLO" },
-                    new Centre { Role = "03", Code = "GE0000163", Name = "U.T. CONTRATACION" },
-                    new Centre { Role = "01", Code = "GE0000164", Name = "INTERVENCION DE VILLAEJEMPLO" },
-                },
-            },
-            Lines = { new InvoiceLine { Description = "Servicio", Quantity = 1, UnitPrice = 100 } },
-        };
-        XmlDocument doc = FacturaeWriter.Build(invoice);
-        XadesSigner.Sign(doc, _cert, DateTimeOffset.Now);
-        _file = Path.Combine(_folder, "FAC-2026-7.xsig");
-        File.WriteAllText(_file, doc.OuterXml, new UTF8Encoding(false));
+        _file = Sample.Signed(_folder, Sample.Invoice("FAC-2026-", "7", Sample.Buyer()), _cert);
         var store = new Store(_folder);
-        store.SaveEmisor(emisor);
+        store.SaveEmisor(SelfTest.TestEmisor());
         store.AddInvoice(new IssuedInvoice { FullNumber = "FAC-2026-7", Series = "FAC-2026-", Number = "7", Date = "2026-10-14", File = _file });
     }
 

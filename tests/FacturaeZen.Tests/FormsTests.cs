@@ -77,27 +77,8 @@ public class FormsTests
     public void InvoiceSignedWithAnAbsentCertificateCannotBeSent()
     {
         string folder = ProgramRun.TempFolder();
-        EmisorData emisor = SelfTest.TestEmisor();
-        var invoice = new Invoice
-        {
-            Number = "7", Series = "F-", IssueDate = new DateTime(2026, 3, 2), Seller = emisor.Seller, Bank = emisor.Bank,
-            Buyer = new Party
-            {
-                Nif = "P9999999G", CorporateName = "Ayuntamiento de Villaejemplo", Address = emisor.Seller.Address,
-                Centres =
-                {
-                    new Centre { Role = "02", Code = "L01999991", Name = "Órgano gestor" },
-                    new Centre { Role = "03", Code = "GE0000163", Name = "Unidad tramitadora" },
-                    new Centre { Role = "01", Code = "GE0000164", Name = "Oficina contable" },
-                },
-            },
-        };
-        invoice.Lines.Add(new InvoiceLine { Description = "Servicio", Quantity = 1, UnitPrice = 100 });
-        var doc = FacturaeWriter.Build(invoice);
         // A certificate made just now: it is in no store.
-        XadesSigner.Sign(doc, SignCheck.TestCertificate(), DateTimeOffset.Now);
-        string path = Path.Combine(folder, "F-7.xsig");
-        File.WriteAllText(path, doc.OuterXml, new UTF8Encoding(false));
+        string path = Sample.Signed(folder, Sample.Invoice("F-", "7", Sample.Buyer()), SignCheck.TestCertificate());
 
         using var form = new FaceSendForm(new Store(folder), path);
         Assert.False(form.CanSend);

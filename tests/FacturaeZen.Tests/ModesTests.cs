@@ -10,25 +10,9 @@ public class ModesTests
 {
     static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
 
-    // An unsigned invoice as the program writes it; a buyer with its three DIR3 centres.
-    static void Write(string path, string number, string buyerNif)
-    {
-        EmisorData e = SelfTest.TestEmisor();
-        var buyer = new Party
-        {
-            Nif = buyerNif, CorporateName = "Cliente " + number,
-            Address = new Address { Street = "Calle Uno 1", PostCode = "28046", Town = "MADRID", Province = "MADRID" },
-            Centres = { new Centre { Role = "02", Code = "L01999991", Name = "OG" },
-                        new Centre { Role = "03", Code = "GE0000163", Name = "UT" },
-                        new Centre { Role = "01", Code = "GE0000164", Name = "OC" } }
-        };
-        FacturaeWriter.Build(new Invoice
-        {
-            Series = "FAC-2026-", Number = number, IssueDate = new DateTime(2026, 3, 1),
-            Seller = e.Seller, Bank = e.Bank, Buyer = buyer,
-            Lines = { new InvoiceLine { Description = "Servicio", Quantity = 2m, UnitPrice = 150.25m } }
-        }).Save(path);
-    }
+    // An unsigned invoice as the program writes it, to a buyer with its three DIR3 centres.
+    static void Write(string path, string number, string buyerNif) =>
+        FacturaeWriter.Build(Sample.Invoice("FAC-2026-", number, Sample.Buyer(buyerNif, "Cliente " + number))).Save(path);
 
     [Fact]
     public void CheckRebuildsAnInvoiceIdentically()

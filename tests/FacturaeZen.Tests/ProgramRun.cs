@@ -80,3 +80,41 @@ public sealed class FaceStandIn : IDisposable
         _process.Dispose();
     }
 }
+
+/// <summary>Sample data: SelfTest's emisor invoicing Villaejemplo, whose three DIR3 centres the
+/// FACe stand-in knows.</summary>
+internal static class Sample
+{
+    public static Party Buyer(string nif = "P9999999G", string name = "AYUNTAMIENTO DE VILLAEJEMPLO") => new()
+    {
+        Nif = nif, CorporateName = name,
+        Address = new Address { Street = "PLAZA MAYOR 1", PostCode = "28046", Town = "MADRID", Province = "MADRID" },
+        Centres =
+        {
+            new Centre { Role = "02", Code = "L01999991", Name = "AYUNTAMIENTO DE VILLAEJEMPLO" },
+            new Centre { Role = "03", Code = "GE0000163", Name = "U.T. CONTRATACION" },
+            new Centre { Role = "01", Code = "GE0000164", Name = "INTERVENCION DE VILLAEJEMPLO" },
+        },
+    };
+
+    /// <summary>One line of 1 × 100, dated 14/10/2026.</summary>
+    public static Invoice Invoice(string series, string number, Party buyer)
+    {
+        EmisorData e = SelfTest.TestEmisor();
+        return new Invoice
+        {
+            Series = series, Number = number, IssueDate = new DateTime(2026, 10, 14), Seller = e.Seller, Bank = e.Bank, Buyer = buyer,
+            Lines = { new InvoiceLine { Description = "Servicio", Quantity = 1, UnitPrice = 100 } },
+        };
+    }
+
+    /// <summary>The invoice signed with the certificate, saved in the folder as the program saves it.</summary>
+    public static string Signed(string folder, Invoice invoice, System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+    {
+        var doc = FacturaeWriter.Build(invoice);
+        XadesSigner.Sign(doc, cert, DateTimeOffset.Now);
+        string path = Path.Combine(folder, invoice.FullNumber + ".xsig");
+        File.WriteAllText(path, doc.OuterXml, new System.Text.UTF8Encoding(false));
+        return path;
+    }
+}

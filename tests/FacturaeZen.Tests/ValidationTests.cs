@@ -12,17 +12,7 @@ public class ValidationTests
         string folder = ProgramRun.TempFolder();
         var store = new Store(folder);
         store.SaveEmisor(SelfTest.TestEmisor());
-        store.SaveClient(new Party
-        {
-            Nif = "P9999999G", CorporateName = "AYUNTAMIENTO DE VILLAEJEMPLO",
-            Address = new Address { Street = "PLAZA MAYOR 1", PostCode = "28046", Town = "MADRID", Province = "MADRID" },
-            Centres =
-            {
-                new Centre { Role = "02", Code = "L01999991", Name = "AYUNTAMIENTO" },
-                new Centre { Role = "03", Code = "GE0000163", Name = "CONTRATACION" },
-                new Centre { Role = "01", Code = "GE0000164", Name = "INTERVENCION" },
-            },
-        });
+        store.SaveClient(Sample.Buyer());
         using var form = new MainForm(store) { ConfirmClose = false, Welcome = false };
         form.Show();
         form.NumberBox.Text = "F-1";

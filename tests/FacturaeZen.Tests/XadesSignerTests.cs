@@ -11,15 +11,7 @@ public class XadesSignerTests
     /// <summary>An unsigned Facturae file in a new folder, as the signing job takes it.</summary>
     private static string UnsignedInvoice(string folder)
     {
-        var address = new Address { Street = "Calle Mayor 1", PostCode = "20001", Town = "Donostia", Province = "Gipuzkoa" };
-        var invoice = new Invoice
-        {
-            Number = "27", Series = "A", IssueDate = new DateTime(2026, 1, 15),
-            Seller = new Party { Nif = "B12345678", CorporateName = "Vendedor SL", Address = address },
-            Buyer = new Party { Nif = "Q9999998I", CorporateName = "Comprador SA", Address = address },
-            Bank = new BankAccount { Iban = "ES9121000418450200051332", Bic = "CAIXESBBXXX", Address = address },
-        };
-        invoice.Lines.Add(new InvoiceLine { Description = "Servicio", Quantity = 2, UnitPrice = 100 });
+        var invoice = Sample.Invoice("A", "27", Sample.Buyer());
         string path = Path.Combine(folder, "in.xml");
         File.WriteAllText(path, FacturaeWriter.Build(invoice).OuterXml, new UTF8Encoding(false));
         return path;
@@ -50,8 +42,8 @@ public class XadesSignerTests
         string folder = ProgramRun.TempFolder();
         string signed = SignedInvoice(folder);
         string text = File.ReadAllText(signed);
-        Assert.Contains("<InvoiceTotal>242.00</InvoiceTotal>", text);
-        File.WriteAllText(signed, text.Replace("<InvoiceTotal>242.00</InvoiceTotal>", "<InvoiceTotal>243.00</InvoiceTotal>"),
+        Assert.Contains("<InvoiceTotal>121.00</InvoiceTotal>", text);
+        File.WriteAllText(signed, text.Replace("<InvoiceTotal>121.00</InvoiceTotal>", "<InvoiceTotal>122.00</InvoiceTotal>"),
             new UTF8Encoding(false));
 
         var (code, output) = ProgramRun.Run(folder, null, "--verify", signed);
