@@ -1060,6 +1060,11 @@ sealed partial class MainForm : Form
 
         done.Controls.Add(message);
         done.Controls.Add(buttons);
+        // Mono gives an AutoSize form of docked controls no width, and wraps a flow panel at its
+        // own preferred width: the size is set here, as AutoSize finds it, on one row of buttons.
+        done.AutoSize = buttons.WrapContents = false;
+        done.ClientSize = new Size(Math.Max(message.PreferredSize.Width, buttons.PreferredSize.Width),
+            message.PreferredSize.Height + buttons.PreferredSize.Height);
         // Esc and Enter both just close. Only Yes and No lead to an action.
         done.CancelButton = ok;
         done.AcceptButton = ok;
