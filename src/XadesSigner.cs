@@ -81,7 +81,7 @@ internal static class XadesSigner
         var copySig = FindSignature(copy);
         foreach (XmlElement reference in References(copySig))
             reference["DigestValue", DsNs].InnerText = Convert.ToBase64String(Digest(copy, reference));
-        byte[] value = key.SignData(Canonical(copySig["SignedInfo", DsNs]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        byte[] value = key.SignData(FaceClient.Canonical(copySig["SignedInfo", DsNs], false), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         copySig["SignatureValue", DsNs].InnerText = Convert.ToBase64String(value);
         doc.DocumentElement.ReplaceChild(doc.ImportNode(copySig, true), sig);
     }
@@ -143,13 +143,13 @@ internal static class XadesSigner
         {
             var unsigned = (XmlDocument)doc.CloneNode(true);
             unsigned.DocumentElement.RemoveChild(FindSignature(unsigned));
-            data = Canonical(unsigned);
+            data = FaceClient.Canonical(unsigned, false);
         }
         else
         {
             var target = uri.StartsWith("#") ? ById(doc, uri.Substring(1)) : null;
             if (target == null) return null;
-            data = Canonical(target);
+            data = FaceClient.Canonical(target, false);
         }
         using HashAlgorithm hash = reference["DigestMethod", DsNs]?.GetAttribute("Algorithm") switch
         {
@@ -159,27 +159,6 @@ internal static class XadesSigner
             _ => null,
         };
         return hash?.ComputeHash(data);
-    }
-
-    /// <summary>Inclusive C14N of a document, or of an element with the namespaces it inherits.</summary>
-    private static byte[] Canonical(XmlNode node)
-    {
-        var input = node as XmlDocument;
-        if (input == null)
-        {
-            input = new XmlDocument { PreserveWhitespace = true };
-            var top = (XmlElement)input.AppendChild(input.ImportNode(node, true));
-            for (var parent = node.ParentNode as XmlElement; parent != null; parent = parent.ParentNode as XmlElement)
-                foreach (XmlAttribute a in parent.Attributes)
-                    if ((a.Prefix == "xmlns" || a.Name == "xmlns") && !top.HasAttribute(a.Name))
-                        top.SetAttribute(a.Name, a.Value);
-        }
-        var transform = new XmlDsigC14NTransform();
-        transform.LoadInput(input);
-        using var stream = (Stream)transform.GetOutput(typeof(Stream));
-        using var bytes = new MemoryStream();
-        stream.CopyTo(bytes);
-        return bytes.ToArray();
     }
 
     private static XmlDocument Reparse(XmlDocument doc)
