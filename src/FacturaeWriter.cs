@@ -37,9 +37,9 @@ internal static class FacturaeWriter
         Add(fileHeader, "Modality", "I");
         Add(fileHeader, "InvoiceIssuerType", "EM");
         var batch = Add(fileHeader, "Batch");
-        // Plain concatenation with no separator: Nif "B12345678", number "27" and series "A" give
-        // "B1234567827A".
-        Add(batch, "BatchIdentifier", inv.Buyer.Nif + inv.Number + inv.Series);
+        // The issuer's (seller's) NIF, number and series, concatenated with no separator: Nif
+        // "B12345678", number "27" and series "A" give "B1234567827A".
+        Add(batch, "BatchIdentifier", inv.Seller.Nif + inv.Number + inv.Series);
         Add(batch, "InvoicesCount", "1");
         Add(Add(batch, "TotalInvoicesAmount"), "TotalAmount", total);
         Add(Add(batch, "TotalOutstandingAmount"), "TotalAmount", total);

@@ -155,9 +155,9 @@ namespace FacturaeZen
                             {
                                 string content = Latin1.GetString(Stream(xn));
                                 GroupCollection g = Regex.Match(body, @"/BBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)").Groups;
-                                // The width is the third BBox number scaled by ctm[0]. For
-                                // example, BBox [0 0 120 14] with ctm[0] = 0.5 gives 60.
-                                double width = g[3].Success ? double.Parse(g[3].Value, Inv) * ctm[0] : 0;
+                                // The width is the BBox's right minus left edge scaled by
+                                // ctm[0]. For example, BBox [0 0 120 14] with ctm[0] = 0.5 gives 60.
+                                double width = g[3].Success ? (double.Parse(g[3].Value, Inv) - double.Parse(g[1].Value, Inv)) * ctm[0] : 0;
                                 foreach (Match show in Regex.Matches(content, @"Tm\s*/\S+\s+[\d.]+\s+Tf.*?\(((?:\\.|[^\\)])*)\)\s*Tj", RegexOptions.Singleline))
                                     fields.Add(new PdfField(ctm[4], ctm[5], width, Unescape(show.Groups[1].Value)));
                             }

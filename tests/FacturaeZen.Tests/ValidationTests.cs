@@ -33,6 +33,8 @@ public class ValidationTests
         Assert.True(path != null, form.LastError ?? form.ValidationSummary);
         Assert.Equal("P9999999G", new Store(folder).Clients[0].Nif);
         Assert.Contains("<IBAN>ES91 2100 0418 4502 0005 1332</IBAN>", File.ReadAllText(path));
+        // The batch is named by the issuer, the seller, not by the buyer.
+        Assert.Contains("<BatchIdentifier>" + SelfTest.TestEmisor().Seller.Nif, File.ReadAllText(path));
     }
 
     [Fact]
