@@ -170,7 +170,7 @@ sealed class EmisorForm : Form
     static Address AddressOf(TextBox street, TextBox postCode, TextBox town, TextBox province) => new()
     {
         Street = MainForm.Trimmed(street), PostCode = MainForm.Trimmed(postCode), Town = MainForm.Trimmed(town),
-        Province = MainForm.Trimmed(province), CountryCode = "ESP",
+        Province = MainForm.Trimmed(province),
     };
 
     // Exposed for tests.

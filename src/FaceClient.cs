@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Security;
 using System.Security.Cryptography;
@@ -140,15 +139,16 @@ internal static class FaceClient
     }
 
     /// <summary>El certificado del almacén con el que se firmó la factura; null si no está.</summary>
-    internal static X509Certificate2? SigningCertificate(XmlDocument doc)
+    internal static X509Certificate2? SigningCertificate(XmlDocument doc) =>
+        SignerCertificate(doc) is { } signer ? Certificates.FindByThumbprint(signer.Thumbprint) : null;
+
+    /// <summary>El certificado que lleva la firma de la factura; null si no está firmada.</summary>
+    internal static X509Certificate2? SignerCertificate(XmlDocument doc)
     {
         var ns = new XmlNamespaceManager(doc.NameTable);
         ns.AddNamespace("ds", Ds);
         XmlNode? node = doc.SelectSingleNode("//ds:KeyInfo//ds:X509Certificate", ns);
-        if (node == null)
-            return null;
-        string thumbprint = new X509Certificate2(Convert.FromBase64String(node.InnerText)).Thumbprint;
-        return Certificates.Usable().FirstOrDefault(c => c.Thumbprint == thumbprint);
+        return node == null ? null : new X509Certificate2(Convert.FromBase64String(node.InnerText));
     }
 
     /// <summary>

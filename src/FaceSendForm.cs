@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
@@ -137,9 +136,7 @@ sealed class FaceSendForm : Form
     /// <summary>The subject's name in the signature's certificate, or null when there is none.</summary>
     static string? SignerSubject(XmlDocument doc)
     {
-        var node = doc.GetElementsByTagName("X509Certificate", SignedXml.XmlDsigNamespaceUrl).Cast<XmlNode>().FirstOrDefault();
-        if (node == null) return null;
-        try { return new X509Certificate2(Convert.FromBase64String(node.InnerText.Trim())).GetNameInfo(X509NameType.SimpleName, false); }
+        try { return FaceClient.SignerCertificate(doc)?.GetNameInfo(X509NameType.SimpleName, false); }
         catch (Exception e) when (e is FormatException or CryptographicException) { return null; }
     }
 
