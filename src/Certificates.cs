@@ -58,8 +58,8 @@ static class Certificates
     /// permitir el no repudio o la firma digital.</summary>
     static bool CanSign(X509Certificate2 c)
     {
-        var key_usage = c.Extensions.OfType<X509KeyUsageExtension>().FirstOrDefault();
-        return key_usage == null || (key_usage.KeyUsages &
+        var keyUsage = c.Extensions.OfType<X509KeyUsageExtension>().FirstOrDefault();
+        return keyUsage == null || (keyUsage.KeyUsages &
             (X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature)) != 0;
     }
 }

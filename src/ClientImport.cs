@@ -43,7 +43,7 @@ static class ClientImport
                 var nif = Validation.NormalizeNif(invoice.Buyer.Nif);
                 // The strict comparison means that, on equal dates, the file read first keeps the
                 // buyer.
-                if (!candidates.TryGetValue(nif, out var by_nif) || invoice.IssueDate > by_nif.When)
+                if (!candidates.TryGetValue(nif, out var byNif) || invoice.IssueDate > byNif.When)
                     candidates[nif] = (invoice.Buyer, invoice.IssueDate, Path.GetFileName(file));
                 // Here ties go the other way: with equal dates, the file read last supplies the
                 // emisor.
@@ -61,17 +61,17 @@ static class ClientImport
             }
         }
 
-        var own_nif = Validation.NormalizeNif(store.Emisor.Seller.Nif);
+        var ownNif = Validation.NormalizeNif(store.Emisor.Seller.Nif);
         // Sorted by display name, so clients are saved and reported in alphabetical order.
         foreach (var entry in candidates.OrderBy(e => Store.DisplayName(e.Value.Party)))
         {
             var nif = entry.Key;
-            var by_nif = entry.Value;
-            var party = by_nif.Party;
+            var byNif = entry.Value;
+            var party = byNif.Party;
             // The NIF is normalized before the checks and before saving. Sources is filled for
             // every candidate, which Run relies on.
             Tidy(party);
-            result.Sources[party] = (by_nif.File, by_nif.When);
+            result.Sources[party] = (byNif.File, byNif.When);
 
             // The existing-client check runs before validation, so an existing client with an
             // invalid NIF is reported as existing, not skipped.
@@ -83,7 +83,7 @@ static class ClientImport
             var problem = Validation.Nif(party.Nif);
             if (problem != null)
                 result.Skipped.Add(Store.DisplayName(party) + " — «" + party.Nif + "»: " + problem);
-            else if (nif == own_nif)
+            else if (nif == ownNif)
                 result.Skipped.Add(Store.DisplayName(party) + " — " + party.Nif + ": es el propio emisor");
             else
             {
