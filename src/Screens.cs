@@ -34,11 +34,11 @@ static class Screens
         string data = Path.Combine(Path.GetTempPath(), "FacturaeZen-screens-" + Guid.NewGuid().ToString("N"));
         int failed = 0;
         // Each failed check adds to failed, which decides the summary line and the exit code.
-        Action<string, bool> check = delegate(string name, bool qj)
+        Action<string, bool> check = delegate(string name, bool ok)
         {
             // Both prefixes are seven characters wide, so the check names line up.
-            output.WriteLine((qj ? "OK     " : "FALLO  ") + name);
-            if (!qj) failed++;
+            output.WriteLine((ok ? "OK     " : "FALLO  ") + name);
+            if (!ok) failed++;
         };
         try
         {
@@ -155,8 +155,8 @@ static class Screens
                 int olderBefore = Directory.Exists(olderFolder) ? Directory.GetFiles(olderFolder).Length : 0;
 
                 // Se reabre la factura firmada y se modifica.
-                List<string> losidos = form.LoadSignedInvoice(original, false);
-                check("Factura firmada reabierta sin pérdidas", losidos != null && losidos.Count == 0);
+                List<string> lost = form.LoadSignedInvoice(original, false);
+                check("Factura firmada reabierta sin pérdidas", lost != null && lost.Count == 0);
                 check("Número y cliente recuperados", form.NumberBox.Text == "FAC-2026-90" && form.ReceptorNif.Text == "Q9999998I" && form.Lines.Count == 2);
                 Capture(form, 3300, Path.Combine(folder, "6-modificando-factura-firmada.png"), output);
                 form.Lines[0].Price.Text = "2000";
@@ -208,29 +208,29 @@ static class Screens
                 form.Lines[0].Description.Text = "Proyecto";
                 form.Lines[0].Price.Text = "9437,55";
                 // Una línea negativa: base 9437,55 - 3000 = 6437,55 más 21 % = 7789,44.
-                LineEditor second2 = form.AddLine();
-                second2.Description.Text = "Gastos fijos";
-                second2.Price.Text = "-3000";
+                LineEditor negativeLine = form.AddLine();
+                negativeLine.Description.Text = "Gastos fijos";
+                negativeLine.Price.Text = "-3000";
                 form.OperationDate.Checked = true;
                 // The operation date is six days before the invoice date.
                 form.OperationDate.Value = form.DateBox.Value.AddDays(-6);
                 form.NumberBox.Text = "FAC-2026-95";
                 form.BankIban.Text = SelfTest.TestEmisor().Bank.Iban;
                 Capture(form, 3300, Path.Combine(folder, "7-linea-negativa-fecha-operacion.png"), output);
-                string signed2 = form.SignAndSave(SignCheck.TestCertificate(), saved, false);
+                string withNegativeLine = form.SignAndSave(SignCheck.TestCertificate(), saved, false);
                 // When LastError is null, the validation summary explains the failure.
-                check("Firmada con línea negativa: " + (signed2 ?? form.LastError ?? form.ValidationSummary), signed2 != null);
-                if (signed2 != null)
+                check("Firmada con línea negativa: " + (withNegativeLine ?? form.LastError ?? form.ValidationSummary), withNegativeLine != null);
+                if (withNegativeLine != null)
                 {
                     XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
-                    doc.Load(signed2);
+                    doc.Load(withNegativeLine);
                     check("Sin retención, total 7789.44", doc.SelectSingleNode("//TaxesWithheld") == null
                         && doc.SelectSingleNode("//InvoiceTotals/InvoiceTotal")?.InnerText == "7789.44");
                     check("Fecha de operación en el XML", doc.SelectSingleNode("//OperationDate") != null);
                     check("Firma y XSD válidos con línea negativa", XadesSigner.Verify(doc) == null && FacturaeSchema.Validate(doc).Count == 0);
 
                     // La ventana para enviarla a FACe: sin el certificado de la firma no se envía.
-                    using (FaceSendForm send = new FaceSendForm(store, signed2))
+                    using (FaceSendForm send = new FaceSendForm(store, withNegativeLine))
                     {
                         Capture(send, 600, Path.Combine(folder, "9-enviar-a-face.png"), output);
                         check("Enviar a FACe: sin el certificado de la firma no se envía", !send.CanSend
@@ -238,7 +238,7 @@ static class Screens
                     }
 
                     // Reabrirla conserva la fecha y todo; sin pérdidas.
-                    List<string> restored = form.LoadSignedInvoice(signed2, false);
+                    List<string> restored = form.LoadSignedInvoice(withNegativeLine, false);
                     check("Reabierta sin pérdidas, con fecha de operación", restored != null && restored.Count == 0 && form.OperationDate.Checked);
                 }
 
@@ -284,11 +284,11 @@ static class Screens
                 {
                     string name = Path.GetFileName(file);
                     DateTime before = File.GetLastWriteTimeUtc(file);
-                    List<string> restoredold = form.LoadSignedInvoice(file, false);
+                    List<string> restoredOld = form.LoadSignedInvoice(file, false);
                     // A non-empty list names data the form could not use. The file still counts as
                     // opened.
-                    check(name + ": se abre" + (restoredold != null && restoredold.Count > 0
-                        ? " (avisa de datos no usados: " + string.Join(", ", restoredold) + ")" : ""), restoredold != null);
+                    check(name + ": se abre" + (restoredOld != null && restoredOld.Count > 0
+                        ? " (avisa de datos no usados: " + string.Join(", ", restoredOld) + ")" : ""), restoredOld != null);
                     check(name + ": archivo original sin tocar", File.GetLastWriteTimeUtc(file) == before);
                 }
             }

@@ -21,15 +21,15 @@ namespace FacturaeZen {
 				if (!ok) { failed++; }
 			};
 			// Builds a throwaway store holding only the invoice "first", dated "date". It returns
-			// the number proposed for the day "rj". The folder is deleted even when a step throws.
-			Func<string, string, string, string> next = (first, date, rj) => {
+			// the number proposed for the date "day". The folder is deleted even when a step throws.
+			Func<string, string, string, string> next = (first, date, day) => {
 				string tmp = Path.Combine(Path.GetTempPath(), "FacturaeZen-selftest-" + Guid.NewGuid().ToString("N"));
 				try {
 					Store st = new Store(tmp);
 					string s, n;
 					Validation.InvoiceNumber(first, out s, out n);
 					st.AddInvoice(new IssuedInvoice { FullNumber = first, Series = s, Number = n, Date = date });
-					return st.ProposedNumber(DateTime.ParseExact(rj, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+					return st.ProposedNumber(DateTime.ParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture));
 				} finally { Directory.Delete(tmp, true); }
 			};
 

@@ -24,7 +24,7 @@ namespace FacturaeZen
             }
             // args[0] is the command itself, so the paths start at index 1 and the options are
             // looked for after it.
-            string input = args[1], output2 = args[2];
+            string input = args[1], outputPath = args[2];
             int thumbIndex = Array.IndexOf(args, "--thumbprint");
             // --test-cert wins over --thumbprint. A --thumbprint with no value after it falls back
             // to the first usable certificate.
@@ -47,11 +47,11 @@ namespace FacturaeZen
             var clock = Stopwatch.StartNew();
             XadesSigner.Sign(prepared, certificate, DateTimeOffset.Now);
             output.WriteLine($"Firmado en {clock.ElapsedMilliseconds} ms");
-            File.WriteAllText(output2, prepared.OuterXml, new UTF8Encoding(false));
-            output.WriteLine("Guardado: " + output2);
+            File.WriteAllText(outputPath, prepared.OuterXml, new UTF8Encoding(false));
+            output.WriteLine("Guardado: " + outputPath);
             // Reloaded from disk so the report checks exactly what was saved.
             var signed = new XmlDocument { PreserveWhitespace = true };
-            signed.Load(output2);
+            signed.Load(outputPath);
             return Report(signed, output);
         }
 

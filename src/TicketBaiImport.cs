@@ -107,7 +107,7 @@ internal static class TicketBaiImport
             string Col(double from, double to) => string.Join(" ", row.Where(f => f.X >= from && f.X < to).Select(f => f.Text)).Trim();
             string description = Col(0, 230), qty = Col(230, 290), price = Col(290, 360),
                    discount = Col(360, 388), baseText = Col(388, 455), iva = Col(455, 480),
-                   valText = Col(480, 500);
+                   surcharge = Col(480, 500);
             // A row with neither quantity nor price extends the previous line's description. Such
             // a row before any line is dropped.
             if (qty.Length == 0 && price.Length == 0)
@@ -136,7 +136,7 @@ internal static class TicketBaiImport
                 if ((v = Number(iva)) == null || v.Value != 21)
                     result.Problems.Add("La línea «" + description + "» tiene IVA «" + iva + "»: Facturae Zen solo admite IVA 21 %.");
             }
-            if (valText.Length > 0 && !((v = Number(valText)) != null && v.Value == 0))
+            if (surcharge.Length > 0 && !((v = Number(surcharge)) != null && v.Value == 0))
                 result.Problems.Add("La línea «" + description + "» tiene recargo de equivalencia: Facturae Zen no lo admite.");
             // A base that differs from quantity × price is only a note; the line is left
             // unchanged.
@@ -256,8 +256,8 @@ internal static class TicketBaiImport
         p.Address = SpanishAddress(string.Join(", ", col.Skip(2).Take(postLine - 2)), col[postLine]);
         string email = col.Skip(postLine + 1).FirstOrDefault(t => t.Contains("@"))?.Trim() ?? "";
         p.Contact.Email = email;
-        string tag = Validation.Nif(p.Nif);
-        if (tag != null) problems.Add("NIF del " + who + " «" + p.Nif + "»: " + tag);
+        string nifProblem = Validation.Nif(p.Nif);
+        if (nifProblem != null) problems.Add("NIF del " + who + " «" + p.Nif + "»: " + nifProblem);
         // A natural-person NIF is eight digits and a letter, or one of X Y Z K L M, seven digits
         // and a letter. Anything else is taken as a corporate name.
         if (IsPersonNif(p.Nif)) { p.PersonType = "F"; SplitPersonName(name, p); }
