@@ -184,7 +184,7 @@ internal static class FacturaeWriter
         var tax = Add(taxesOutputs, "Tax");
         Add(tax, "TaxTypeCode", "01");   // IVA
         // Every tax block, at invoice and at line level, carries a fixed rate of 21.00.
-        Add(tax, "TaxRate", 21m.ToString("0.00", Inv));
+        Add(tax, "TaxRate", Invoice.VatRate.ToString("0.00", Inv));
         Add(Add(tax, "TaxableBase"), "TotalAmount", taxableBase.ToString("0.00", Inv));
         Add(Add(tax, "TaxAmount"), "TotalAmount", taxAmount.ToString("0.00", Inv));
     }

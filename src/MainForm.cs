@@ -601,7 +601,7 @@ sealed partial class MainForm : Form
     // back into them; the row panel is what validation points at.
     void AddCentreRow(string role)
     {
-        bool required = role != "04";   // destinatario is optional
+        bool required = role != Centre.OrganoProponente;   // the órgano proponente is optional
         var code = new TextBox
         {
             Width = 120,
@@ -866,9 +866,9 @@ sealed partial class MainForm : Form
         (_, TextBox code, TextBox name) = _centres[role];
         string c = code.Text.Trim(), n = name.Text.Trim();
 
-        // Destinatario is optional in Facturae, but only all-or-nothing:
+        // The órgano proponente is optional in Facturae, but only all-or-nothing:
         // a code without a name (or the other way round) is not a centre.
-        if (role == "04")
+        if (role == Centre.OrganoProponente)
         {
             if (c.Length == 0 && n.Length == 0) return null;
             if (c.Length == 0) return "Falta el código (o vacíe también el nombre).";
@@ -1393,9 +1393,9 @@ sealed partial class MainForm : Form
             _centres[role].Code.Text = code;
             _centres[role].Name.Text = Short(name);
         }
-        Set("02", r.OgCode, r.OgName);   // Organo gestor
-        Set("03", r.UtCode, r.UtName);   // Unidad tramitadora
-        Set("01", r.OcCode, r.OcName);   // Oficina contable
+        Set(Centre.OrganoGestor, r.OgCode, r.OgName);
+        Set(Centre.UnidadTramitadora, r.UtCode, r.UtName);
+        Set(Centre.OficinaContable, r.OcCode, r.OcName);
         if (_nif.Text.Trim().Length == 0 && r.Nif.Length > 0) _nif.Text = r.Nif;
         // Same reason as Short: the Razón social box takes 80 characters from the keyboard but not
         // from code. Both this and the NIF are filled only when the user left them empty.

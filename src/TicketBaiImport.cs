@@ -133,7 +133,7 @@ internal static class TicketBaiImport
             // price counts as not 21.
             if (iva.Length > 0 || price.Length > 0)
             {
-                if ((v = Number(iva)) == null || v.Value != 21)
+                if ((v = Number(iva)) == null || v.Value != Invoice.VatRate)
                     result.Problems.Add("La línea «" + description + "» tiene IVA «" + iva + "»: Facturae Zen solo admite IVA 21 %.");
             }
             if (surcharge.Length > 0 && !((v = Number(surcharge)) != null && v.Value == 0))
@@ -390,9 +390,9 @@ internal static class TicketBaiImport
                         CorporateName = inv.Buyer.CorporateName, Name = inv.Buyer.Name,
                         FirstSurname = inv.Buyer.FirstSurname, SecondSurname = inv.Buyer.SecondSurname,
                         Address = inv.Buyer.Address,
-                        Centres = { new Centre { Role = "02", Code = "L00000001", Name = "X" },
-                                    new Centre { Role = "03", Code = "L00000002", Name = "X" },
-                                    new Centre { Role = "01", Code = "L00000003", Name = "X" } } },
+                        Centres = { new Centre { Role = Centre.OrganoGestor, Code = "L00000001", Name = "X" },
+                                    new Centre { Role = Centre.UnidadTramitadora, Code = "L00000002", Name = "X" },
+                                    new Centre { Role = Centre.OficinaContable, Code = "L00000003", Name = "X" } } },
                     Bank = SelfTest.TestEmisor().Bank
                 };
                 List<string> errors = FacturaeSchema.Validate(FacturaeWriter.Build(copy));
