@@ -61,29 +61,29 @@ sealed class EmisorForm : Form
         _kit.Info("Tipo de residencia", "Residente");
 
         _nif = _kit.Text("Identificador fiscal (NIF) *", p.Nif, 30, 200);
-        _corporateName = _kit.Text("Razón social *", p.CorporateName, 80, 400);
-        _tradeName = _kit.Text("Nombre comercial", p.TradeName, 40, 400);
-        _name = _kit.Text("Nombre *", p.Name, 40, 400);
-        _firstSurname = _kit.Text("Primer apellido *", p.FirstSurname, 40, 400);
-        _secondSurname = _kit.Text("Segundo apellido", p.SecondSurname, 40, 400);
-        _street = _kit.Text("Dirección *", p.Address.Street, 80, 400);
+        _corporateName = _kit.Text("Razón social *", p.CorporateName, 80, FormKit.InputWidth);
+        _tradeName = _kit.Text("Nombre comercial", p.TradeName, 40, FormKit.InputWidth);
+        _name = _kit.Text("Nombre *", p.Name, 40, FormKit.InputWidth);
+        _firstSurname = _kit.Text("Primer apellido *", p.FirstSurname, 40, FormKit.InputWidth);
+        _secondSurname = _kit.Text("Segundo apellido", p.SecondSurname, 40, FormKit.InputWidth);
+        _street = _kit.Text("Dirección *", p.Address.Street, 80, FormKit.InputWidth);
         _postCode = _kit.Text("Código postal *", p.Address.PostCode, 5, 90);
-        _town = _kit.Text("Población *", p.Address.Town, 50, 400);
+        _town = _kit.Text("Población *", p.Address.Town, 50, FormKit.InputWidth);
         _province = _kit.Text("Provincia *", p.Address.Province, 20, 220);
         _kit.Info("País", "España");
 
         _kit.Section("Contacto", "Opcional. Si lo escribe, aparece en sus facturas.");
-        _web = _kit.Text("Web", p.Contact.Web, 60, 400);
-        _email = _kit.Text("Correo electrónico", p.Contact.Email, 60, 400);
-        _person = _kit.Text("Persona de contacto", p.Contact.Person, 40, 400);
+        _web = _kit.Text("Web", p.Contact.Web, 60, FormKit.InputWidth);
+        _email = _kit.Text("Correo electrónico", p.Contact.Email, 60, FormKit.InputWidth);
+        _person = _kit.Text("Persona de contacto", p.Contact.Person, 40, FormKit.InputWidth);
 
         _kit.Section("Cuenta de abono habitual",
             "Cuenta donde le pagan las facturas (transferencia). Se propone en cada factura nueva.");
         _iban = _kit.Text("Código IBAN *", b.Iban, 42, 320);
         _bic = _kit.Text("Código SWIFT (BIC) *", b.Bic, 11, 160);
-        _bankStreet = _kit.Text("Dirección del banco *", b.Address.Street, 80, 400);
+        _bankStreet = _kit.Text("Dirección del banco *", b.Address.Street, 80, FormKit.InputWidth);
         _bankPostCode = _kit.Text("Código postal del banco *", b.Address.PostCode, 5, 90);
-        _bankTown = _kit.Text("Población del banco *", b.Address.Town, 50, 400);
+        _bankTown = _kit.Text("Población del banco *", b.Address.Town, 50, FormKit.InputWidth);
         _bankProvince = _kit.Text("Provincia del banco *", b.Address.Province, 20, 220);
         _kit.Info("País", "España");
         // Run after every row exists, to hide the rows of the other entity type.

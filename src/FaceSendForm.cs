@@ -82,7 +82,7 @@ sealed class FaceSendForm : Form
         var environment = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         environment.Controls.AddRange(new Control[] { _test, _real });
         _kit.Field("Entorno", environment);
-        _email = _kit.Text("Correo para los avisos *", store.Emisor.Seller.Contact.Email, 60, 400);
+        _email = _kit.Text("Correo para los avisos *", store.Emisor.Seller.Contact.Email, 60, FormKit.InputWidth);
         _kit.Note(new Label
         {
             AutoSize = true, ForeColor = Color.DimGray, Font = FormKit.SmallFont, MaximumSize = new Size(400, 0),

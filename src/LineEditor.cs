@@ -55,7 +55,7 @@ namespace FacturaeZen
             _remove.LinkClicked += (_, __) => RemoveRequested?.Invoke(this);
             Controls.Add(header);
 
-            Description  = new TextBox { Width = 400, Height = 52, Multiline = true,
+            Description  = new TextBox { Width = FormKit.InputWidth, Height = 52, Multiline = true,
                                          ScrollBars = ScrollBars.Vertical, MaxLength = 2500 };
             _kit.Field("Descripción corta *", Description);
             Quantity     = _kit.Text("Cantidad *", "1", 20, 120, null);
@@ -63,7 +63,7 @@ namespace FacturaeZen
                                     "ej. 12548,51 o -300");
             _total       = _kit.Info("Importe total", "—");
             _kit.Info("Importe bruto", "= importe total");
-            AdditionalInfo = _kit.Text("Información adicional", "", 2500, 400, null);
+            AdditionalInfo = _kit.Text("Información adicional", "", 2500, FormKit.InputWidth, null);
             FileReference  = _kit.Text("Referencia expediente", "", 20, 220,
                                        "máx. 20 caracteres");
             _kit.Info("Impuesto", "IVA (01)");

@@ -245,7 +245,7 @@ sealed partial class MainForm : Form
         _kit.Section("Receptor de factura", null);
         _clients = new ComboBox
         {
-            Width = 400,
+            Width = FormKit.InputWidth,
             DropDownStyle = ComboBoxStyle.DropDown,
             AutoCompleteMode = AutoCompleteMode.SuggestAppend,
             AutoCompleteSource = AutoCompleteSource.ListItems,
@@ -295,14 +295,14 @@ sealed partial class MainForm : Form
         _kit.Info("Tipo de residencia", "Residente");
 
         _nif = _kit.Text("Identificador fiscal (NIF) *", "", 30, 200);
-        _corporateName = _kit.Text("Razón social *", "", 80, 400);
-        _tradeName = _kit.Text("Nombre comercial", "", 40, 400);
-        _name = _kit.Text("Nombre *", "", 40, 400);
-        _firstSurname = _kit.Text("Primer apellido *", "", 40, 400);
-        _secondSurname = _kit.Text("Segundo apellido", "", 40, 400);
-        _street = _kit.Text("Dirección *", "", 80, 400);
+        _corporateName = _kit.Text("Razón social *", "", 80, FormKit.InputWidth);
+        _tradeName = _kit.Text("Nombre comercial", "", 40, FormKit.InputWidth);
+        _name = _kit.Text("Nombre *", "", 40, FormKit.InputWidth);
+        _firstSurname = _kit.Text("Primer apellido *", "", 40, FormKit.InputWidth);
+        _secondSurname = _kit.Text("Segundo apellido", "", 40, FormKit.InputWidth);
+        _street = _kit.Text("Dirección *", "", 80, FormKit.InputWidth);
         _postCode = _kit.Text("Código postal *", "", 5, 90);
-        _town = _kit.Text("Población *", "", 50, 400);
+        _town = _kit.Text("Población *", "", 50, FormKit.InputWidth);
         _province = _kit.Text("Provincia *", "", 20, 220);
         _kit.Info("País", "España");
 
@@ -351,9 +351,9 @@ sealed partial class MainForm : Form
         _useHabitualBank.LinkClicked += (_, _) => LoadBank(_store.Emisor.Bank);
         _iban = _kit.Text("Código IBAN *", "", 42, 320);
         _bic = _kit.Text("Código SWIFT (BIC) *", "", 11, 160);
-        _bankStreet = _kit.Text("Dirección del banco *", "", 80, 400);
+        _bankStreet = _kit.Text("Dirección del banco *", "", 80, FormKit.InputWidth);
         _bankPostCode = _kit.Text("Código postal del banco *", "", 5, 90);
-        _bankTown = _kit.Text("Población del banco *", "", 50, 400);
+        _bankTown = _kit.Text("Población del banco *", "", 50, FormKit.InputWidth);
         _bankProvince = _kit.Text("Provincia del banco *", "", 20, 220);
         _kit.Info("País", "España");
         _kit.Note(_rememberBank);
