@@ -116,7 +116,7 @@ namespace FacturaeZen
             {
                 // XML-DSig elements are skipped along with their subtree, so a signed source can
                 // match an unsigned rebuild.
-                if (e.NamespaceURI == "http://www.w3.org/2000/09/xmldsig#") return;
+                if (e.NamespaceURI == FacturaeWriter.DsNs) return;
                 var children = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<XmlElement>(e.ChildNodes));
                 // Only leaf elements are recorded, in document order. Repeated siblings share one
                 // path, so comparison relies on their order.

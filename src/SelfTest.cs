@@ -221,7 +221,7 @@ namespace FacturaeZen {
 				XmlDocument env = FaceClient.BuildSignedEnvelope(cert, "<web:consultarEstados></web:consultarEstados>",
 					new DateTime(2026, 10, 14, 10, 0, 0, DateTimeKind.Utc), "https://ws.face.gob.es/proveedores/v1/factura");
 				XmlNamespaceManager ns = new XmlNamespaceManager(env.NameTable);
-				ns.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
+				ns.AddNamespace("ds", FacturaeWriter.DsNs);
 				ns.AddNamespace("wsu", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd");
 				ns.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
 				List<XmlElement> references = env.SelectNodes("//ds:Reference", ns).Cast<XmlElement>().ToList();

@@ -77,7 +77,7 @@ namespace FacturaeZen
         {
             string error = XadesSigner.Verify(doc);
             var problems = FacturaeSchema.Validate(doc);
-            if (doc.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#").Count > 0)
+            if (doc.GetElementsByTagName("Signature", FacturaeWriter.DsNs).Count > 0)
             {
                 foreach (var (name, ok) in XadesSigner.Check(doc))
                     output.WriteLine("   " + (ok ? "OK      " : "DISTINTO") + " " + name);
