@@ -256,7 +256,7 @@ internal sealed class FormKit
     {
         // Mono has no user32: there the box simply shows no cue. Left to fly out of HandleCreated,
         // the exception makes Mono dispose a box added to a window already shown.
-        void Set() { try { SendMessage(box.Handle, 0x1501, (nint)1, hint); } catch (EntryPointNotFoundException) { } }   // EM_SETCUEBANNER
+        void Set() { try { SendMessage(box.Handle, 0x1501, 1, hint); } catch (EntryPointNotFoundException) { } }   // EM_SETCUEBANNER
         // Reading Handle would force the window to be created early, so the cue waits for
         // HandleCreated. That event fires again if the handle is recreated, which reapplies the
         // cue.

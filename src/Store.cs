@@ -166,14 +166,13 @@ namespace FacturaeZen
         {
             return DateTime.TryParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed)
                 ? parsed
-                : (DateTime?)null;
+                : null;
         }
 
         private static long? NumberValue(string number)
         {
-            int length = number.Length;
             // At most 18 digits, so the value always fits in a long.
-            if (length <= 0 || length > 18 || !number.All(char.IsDigit)) return null;
+            if (number.Length <= 0 || number.Length > 18 || !number.All(char.IsDigit)) return null;
             return long.Parse(number, CultureInfo.InvariantCulture);
         }
 

@@ -254,8 +254,7 @@ internal static class TicketBaiImport
         // Entries between name and postcode form the street, joined with ", ". With the postcode
         // at index 2 the street is empty.
         p.Address = SpanishAddress(string.Join(", ", col.Skip(2).Take(postLine - 2)), col[postLine]);
-        string email = col.Skip(postLine + 1).FirstOrDefault(t => t.Contains("@"))?.Trim() ?? "";
-        p.Contact.Email = email;
+        p.Contact.Email = col.Skip(postLine + 1).FirstOrDefault(t => t.Contains("@"))?.Trim() ?? "";
         string nifProblem = Validation.Nif(p.Nif);
         if (nifProblem != null) problems.Add("NIF del " + who + " «" + p.Nif + "»: " + nifProblem);
         // A natural-person NIF is eight digits and a letter, or one of X Y Z K L M, seven digits
@@ -337,7 +336,7 @@ internal static class TicketBaiImport
     private static DateTime? Date(string s)
     {
         DateTime d;
-        return DateTime.TryParseExact(s.Trim(), "dd/MM/yyyy", Inv, DateTimeStyles.None, out d) ? d : (DateTime?)null;
+        return DateTime.TryParseExact(s.Trim(), "dd/MM/yyyy", Inv, DateTimeStyles.None, out d) ? d : null;
     }
 
     internal static decimal? Number(string s)
@@ -349,7 +348,7 @@ internal static class TicketBaiImport
         // "1.234,50 €" gives 1234.50 and "12.5" gives 125. A leading sign is kept.
         t = t.Replace(".", "").Replace(',', '.');
         decimal d;
-        return decimal.TryParse(t, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out d) ? d : (decimal?)null;
+        return decimal.TryParse(t, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out d) ? d : null;
     }
 
     // --- exercise mode: read every FakturaBAI PDF of a folder and report ------------------
